@@ -31,7 +31,11 @@ namespace brirelio.DataTransfer.Client
 
         public ReliableTransferClient(TransferClientConfig dataClientConfig, IReliableMessageCache messageCache, ILogger logger = null)
             : this(dataClientConfig.CreateLocalEndPoint(), dataClientConfig.CreateRemoteEndPoint(), messageCache, logger, dataClientConfig.ClientName)
-        { }
+        {
+            ReappendBatchInterval = dataClientConfig.RetryInterval;
+            ReappendCountEachTime = dataClientConfig.ReappendCountEachTime;
+            ReappendInterval = dataClientConfig.ReappendInterval;
+        }
 
         internal ReliableTransferClient(IPEndPoint localEndPoint, IPEndPoint remoteEndPoint, IReliableMessageCache messageCache, ILogger logger = null, string clientName = "N/A") : base(localEndPoint, remoteEndPoint, clientName, logger)
         {

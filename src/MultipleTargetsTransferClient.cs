@@ -111,7 +111,7 @@ namespace brirelio.DataTransfer.Client
             return remoteAddress.Select(t =>
             {
                 if (t.messageCache != null)
-                    return (ITransferClient)new ReliableTransferClient(t.host, t.port, t.messageCache, logger, "N/A");
+                    return (ITransferClient)new ReliableTransferClient(t.host, t.port, t.messageCache, logger, t.clientName);
                 else
                     return new SimpleTransferClient(t.host, t.port, logger, t.clientName);
             }).ToArray();

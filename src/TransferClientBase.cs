@@ -183,9 +183,7 @@ namespace brirelio.DataTransfer.Client
                     _logger?.WriteInfo(info);
                 }
                 DebugHelper.WriteLine(info);
-                // info already starts with _friendlyName, so the event text carries the name
-                // twice.
-                RuntimeInfoUpdated?.Invoke(this, new RuntimeInfoUpdatedEventArgs(_friendlyName + " " + info));
+                RuntimeInfoUpdated?.Invoke(this, new RuntimeInfoUpdatedEventArgs(info));
             }
             catch
             {

@@ -112,15 +112,6 @@ namespace brirelio.DataTransfer.Client
         {
             TaskHelper.Run(() =>
             {
-                IMessage msg = dequeue();
-                if (msg == null) return;
-                sendMessageByNetwork(msg);
-                
-                // The listening loop blocks on this signal, so nothing reads acknowledgements
-                // until the first datagram has gone out. If the first dequeue returns null because
-                // the client stopped running, the signal is never set and the listener waits
-                // forever.
-                _sendingBeginSignal.Set();
                 int em = 0;
 
                 while (!Closed)
@@ -138,10 +129,13 @@ namespace brirelio.DataTransfer.Client
                     {
                         _logger?.WriteTrace($"[发送线程] Running = {Running}，尝试发送！");
                         em = 0;
-                        msg = dequeue();
+                        var msg = dequeue();
                         if (msg != null)
                         {
                             sendMessageByNetwork(msg);
+                            // The listening loop blocks on this signal, so nothing reads
+                            // acknowledgements until the first datagram has gone out.
+                            _sendingBeginSignal.Set();
                         }
                     }
                     else
@@ -363,8 +357,8 @@ namespace brirelio.DataTransfer.Client
         }
 
         /// <summary>
-        /// Polls roughly every 1 s while running. It returns null only once Running turns false,
-        /// and the sending loop treats that null as the signal to stop.
+        /// Polls roughly every 1 s while running. It returns null only once Running turns false;
+        /// the sending loop then waits for a resume or a Close.
         /// </summary>
         private IMessage dequeue()
         {

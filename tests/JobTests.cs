@@ -115,6 +115,46 @@ namespace brirelio.DataTransfer.Client.Tests
         }
 
         [Fact]
+        public void ReliableClientTakesItsResendSettingsFromTheConfig()
+        {
+            var config = new TransferClientConfig("127.0.0.1", 9, retryInterval: 700, reappendCountEachTime: 3, reappendInterval: 20);
+            var client = new ReliableTransferClient(config, new MemoryCache());
+
+            Assert.Equal((700, 3, 20), (client.ReappendBatchInterval, client.ReappendCountEachTime, client.ReappendInterval));
+        }
+
+        [Fact]
+        public void RuntimeTextsCarryEachClientsNameOnce()
+        {
+            var client = new MultipleTargetsTransferClient(new (string, int, IReliableMessageCache, string)[] { ("127.0.0.1", 9, new MemoryCache(), "R"), ("127.0.0.1", 7, null, "S") });
+            var texts = new ConcurrentQueue<string>();
+            client.RuntimeInfoUpdated += (s, e) => texts.Enqueue(e.RuntimeInfo);
+            client.Start();
+            client.Close();
+
+            Assert.Contains("[可靠发送器] -R 将发送给 127.0.0.1:9.", texts);
+            Assert.Contains("[简单发送器] -S 将发送给 127.0.0.1:7.", texts);
+        }
+
+        [Fact]
+        public void ReliableClientSendsAfterAStopBeforeItsFirstRecord()
+        {
+            using var peer = new LoopbackPeer(true);
+            var client = new ReliableTransferClient("127.0.0.1", peer.Port, new MemoryCache());
+            var confirmed = collectConfirmations(client);
+            client.Start();
+            client.Stop();
+            // Longer than one poll of the sending loop, so it sees the stop.
+            System.Threading.Thread.Sleep(1500);
+            client.Start();
+            client.Append("after resume");
+
+            Assert.Equal("after resume", peer.Next(reliable: true));
+            waitFor(() => confirmed.Count == 1);
+            client.Close();
+        }
+
+        [Fact]
         public void AliveKeeperReportsWhetherTheServerAcceptsConnections()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);

@@ -19,17 +19,18 @@ _ = Task.Run(async () =>
 
 using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, port));
 var timeLength = ReliableMessage.TIME_TEMPLATE.Length;
+var ackLength = 8 + timeLength;
 Console.WriteLine($"receiver listening on 127.0.0.1:{port}");
 while (true)
 {
     var received = await udp.ReceiveAsync();
     var datagram = received.Buffer;
-    if (datagram.Length >= 8 + timeLength
+    if (datagram.Length >= ackLength
         && DateTime.TryParseExact(Encoding.UTF8.GetString(datagram, 8, timeLength), ReliableMessage.TIME_TEMPLATE, CultureInfo.InvariantCulture, DateTimeStyles.None, out var time))
     {
-        var text = Encoding.UTF8.GetString(datagram, 8 + timeLength, datagram.Length - 8 - timeLength);
+        var text = Encoding.UTF8.GetString(datagram, ackLength, datagram.Length - ackLength);
         Console.WriteLine($"reliable record id {BitConverter.ToInt64(datagram, 0)}, {time.ToString(ReliableMessage.TIME_TEMPLATE)}: {text}");
-        await udp.SendAsync(datagram, 8 + timeLength, received.RemoteEndPoint);
+        await udp.SendAsync(datagram, ackLength, received.RemoteEndPoint);
     }
     else
     {

@@ -67,11 +67,17 @@ namespace brirelio.DataTransfer.Client
 
       brirelio.Next.Threading.Tasks.TaskHelper.Run(() =>
       {
-        // The loop ends only after a dequeue returns, so a stop takes effect once the next message
-        // has been taken and sent.
-        while (this.Running)
+        // Waits while stopped and ends on Close; Stop wakes a dequeue on an empty queue.
+        while (!this.Closed)
         {
+          if (!this.Running)
+          {
+            System.Threading.Thread.Sleep(100);
+            continue;
+          }
           SimpleMessage waitingMsg = this._sendingQueue.Dequeue();
+          if (waitingMsg is null)
+            continue;
 
           try
           {
@@ -87,6 +93,12 @@ namespace brirelio.DataTransfer.Client
           System.Threading.Thread.Sleep(1);
         }
       });
+    }
+
+    public override void Stop()
+    {
+      base.Stop();
+      this._sendingQueue.Enqueue(null);
     }
 
     protected override string getFriendlyName() => $"[简单发送器] {(this.ClientName.IsNullOrEmptyOrWhiteSpace() ? string.Empty : "-" + this.ClientName)}";

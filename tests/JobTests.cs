@@ -44,6 +44,24 @@ namespace brirelio.DataTransfer.Client.Tests
         }
 
         [Fact]
+        public void SimpleClientSendsAgainAfterAStopBetweenTwoSends()
+        {
+            using var peer = new LoopbackPeer(false);
+            var client = new SimpleTransferClient("127.0.0.1", peer.Port);
+            var stopped = new System.Threading.ManualResetEventSlim();
+            client.RuntimeInfoUpdated += (s, e) => { if (e.RuntimeInfo.Contains("已发出: first")) { client.Stop(); stopped.Set(); } };
+            client.Start();
+            client.Append("first");
+            Assert.True(stopped.Wait(10000));
+            System.Threading.Thread.Sleep(100);
+            client.Start();
+            client.Append("second");
+            Assert.Equal("first", peer.Next());
+            Assert.Equal("second", peer.Next());
+            client.Close();
+        }
+
+        [Fact]
         public void ReliableClientSendsCachesAndConfirmsEachRecord()
         {
             using var peer = new LoopbackPeer(true);

@@ -25,6 +25,11 @@ namespace brirelio.DataTransfer.Client
         /// it from the caller's thread.
         /// </summary>
         private volatile bool _running = false;
+        /// <summary>
+        /// Counts the Starts, so a loop left from before a Stop ends after its sleep instead of
+        /// probing beside the new one.
+        /// </summary>
+        private volatile int _generation = 0;
 
         public AliveKeeper(IPAddress remoteAddress, int remotePort, ILogger logger = null)
         {
@@ -55,6 +60,7 @@ namespace brirelio.DataTransfer.Client
             }
 
             _running = true;
+            int generation = ++_generation;
             TaskHelper.Run(() =>
             {
                 while (_running)
@@ -62,6 +68,7 @@ namespace brirelio.DataTransfer.Client
                     // The sleep comes before the check, so Stop can take up to one interval (10
                     // seconds) to end the loop.
                     Thread.Sleep(_interval);
+                    if (generation != _generation) break;
                     try
                     {
                         CheckAlive();

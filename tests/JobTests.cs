@@ -178,14 +178,20 @@ namespace brirelio.DataTransfer.Client.Tests
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var keeper = new AliveKeeper(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-            var events = new List<string>();
-            keeper.NetworkConnectedEvent += (s, e) => events.Add("connected");
-            keeper.NetworkProblemEvent += (s, e) => events.Add("problem");
+            var events = new ConcurrentQueue<string>();
+            keeper.NetworkConnectedEvent += (s, e) => events.Enqueue("connected");
+            keeper.NetworkProblemEvent += (s, e) => events.Enqueue("problem");
 
             Assert.True(keeper.CheckAlive());
+            // A Stop and Start within one interval leave a single loop: one probe after 10 s.
+            keeper.Start();
+            keeper.Stop();
+            keeper.Start();
+            System.Threading.Thread.Sleep(12000);
+            keeper.Stop();
             listener.Stop();
             Assert.False(keeper.CheckAlive());
-            Assert.Equal(new[] { "connected", "problem" }, events);
+            Assert.Equal(new[] { "connected", "connected", "problem" }, events);
         }
 
         private class AsyncCache : MemoryCache, IReliableMessageCacheAsync

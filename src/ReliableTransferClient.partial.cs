@@ -303,9 +303,9 @@ namespace brirelio.DataTransfer.Client
         private void tryAppendMessage(IMessage msg, int i = -1)
         {
             int queueCount = _sendingQueue.Count;
-            // Duplicates are detected by message Time, not Id. A cached message that is resent
-            // while still queued is not queued twice.
-            if (_sendingQueue.Any(m => m.Time == msg.Time))
+            // Duplicates are detected by message Id. A cached message that is resent while still
+            // queued is not queued twice.
+            if (_sendingQueue.Any(m => m.Id == msg.Id))
             {
                 if (i == -1)
                     _logger?.WriteTrace($"[主线程] [消息队列] 队列中存在，这不应该发生！新消息不入队: id {msg.Id}, {msg.Time:yyyy-MM-dd HH:mm:ss.fff}. 队列中{queueCount}个消息.");

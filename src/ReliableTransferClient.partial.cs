@@ -275,10 +275,10 @@ namespace brirelio.DataTransfer.Client
                             {
                                 messagesStackList.ForEach((IMessage msg, int i) =>
                                 {
-                                    tryAppendMessage(msg, i);
-                                    // This return only ends the current item's callback. The
-                                    // remaining items in the batch are still queued after Close.
+                                    // Checked before each item, so after Close the rest of the
+                                    // batch is neither queued nor paced.
                                     if (Closed) return;
+                                    tryAppendMessage(msg, i);
                                 });
                                 // With the defaults, each pass resends up to 15 messages 50 ms
                                 // apart, then pauses 1000 ms, so about 1.75 s per full batch.

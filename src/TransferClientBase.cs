@@ -84,6 +84,8 @@ namespace brirelio.DataTransfer.Client
             if (_closed)
             {
                 // 如果手动关闭了Client, 就一定是要重启一个新的 Sending Socket
+                // The constructor's socket is released here too, before it is replaced.
+                _sendingSocket.Dispose();
                 _sendingSocket = buildSocket();
                 _closed = false;
 

@@ -112,7 +112,7 @@ namespace brirelio.DataTransfer.Client
         {
             TaskHelper.Run(() =>
             {
-                int em = 0;
+                int waitedSeconds = 0;
 
                 while (!Closed)
                 {
@@ -125,10 +125,10 @@ namespace brirelio.DataTransfer.Client
                     // While the network is flagged down, sending pauses for about 60 one-second
                     // sleeps, then dequeues once anyway. This stops a stale flag from stalling the
                     // queue for good.
-                    if (_networkShouldBeOK || em > 60)
+                    if (_networkShouldBeOK || waitedSeconds > 60)
                     {
                         _logger?.WriteTrace($"[发送线程] Running = {Running}，尝试发送！");
-                        em = 0;
+                        waitedSeconds = 0;
                         var msg = dequeue();
                         if (msg != null)
                         {
@@ -140,7 +140,7 @@ namespace brirelio.DataTransfer.Client
                     }
                     else
                     {
-                        em++;
+                        waitedSeconds++;
                         Thread.Sleep(1000);
                     }
                 }

@@ -154,9 +154,7 @@ namespace brirelio.DataTransfer.Client
 
             if (messageCacheAsync != null)
             {
-                var success = await messageCacheAsync.TryAddAsync(msg);
-
-                if (success)
+                if (await messageCacheAsync.TryAddAsync(msg))
                 {
                     logAndReport($"[接收线程] [缓存] 成功入缓存: id {msg.Id}, {msg.Time:yyyy-MM-dd HH:mm:ss.fff}!", true);
                 }
@@ -164,8 +162,7 @@ namespace brirelio.DataTransfer.Client
                 {
                     Thread.Sleep(100);
                     logAndReport($"[接收线程] [缓存] 重新尝试入缓存: id {msg.Id}, {msg.Time:yyyy-MM-dd HH:mm:ss.fff}....", true);
-                    var success2 = await messageCacheAsync.TryAddAsync(msg);
-                    if (success2)
+                    if (await messageCacheAsync.TryAddAsync(msg))
                         logAndReport($"[接收线程] [缓存] 成功入缓存: id {msg.Id}, {msg.Time:yyyy-MM-dd HH:mm:ss.fff}!", true);
                 }
 
@@ -382,8 +379,7 @@ namespace brirelio.DataTransfer.Client
         {
             try
             {
-                var bytes = msg.Datagram;
-                SendingSocket.SendTo(bytes, _remoteEndPoint);
+                SendingSocket.SendTo(msg.Datagram, _remoteEndPoint);
 
                 logAndReport($"[发送线程] [网络] 消息发出: id {msg.Id}, {msg.Time:yyyy-MM-dd HH:mm:ss.fff}", false);
             }
@@ -463,7 +459,7 @@ namespace brirelio.DataTransfer.Client
 
         private async Task<IMessage[]> getCachedMessagesAsync(int count)
         {
-            var cachedMessage = null as IMessage[];
+            IMessage[] cachedMessage;
             var messageCacheAsync = _messageCache as IReliableMessageCacheAsync;
 
             if (messageCacheAsync != null)

@@ -413,7 +413,7 @@ namespace brirelio.DataTransfer.Client
                     return id;
                 }
                 catch when (Closed) { return ReliableMessage.INVALID_ID; }
-                catch (SocketException e) when (!Closed && e.ErrorCode == 10054)
+                catch (SocketException e) when (!Closed && e.ErrorCode == (int)SocketError.ConnectionReset)
                 {
                     //远程主机关闭
                     logAndReport($"[监听线程] [网络] 失败: 远程主机关闭.", false);

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace brirelio.DataTransfer.Client.Tests
 {
-    public class RuleTests
+    public class MessageAndConfigTests
     {
         [Fact]
         public void ReliableMessageDatagramHoldsIdTimeAndText()

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace brirelio.DataTransfer.Client.Tests
 {
-    public class JobTests
+    public class TransferClientTests
     {
         private static List<long> collectConfirmations(IReliableTransferClient client)
         {
